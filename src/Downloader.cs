@@ -94,19 +94,18 @@ namespace iShow_V2
                     lock (locker)
                     {
                         i = Position;
-                        Position++;//初始为0，即从第一个开始执行。
+                        if (i < ListUrl.Count) Position++;//初始为0，即从第一个开始执行。
                     }
                     try
                     {
-                        // Position is claimed without checking it against ListUrl.Count, so the
-                        // index can run past the end; the exception is caught here and the thread
-                        // just leaves, giving back its count.
+                        // Position advances only for an existing index; a claim past the end
+                        // throws here and the thread leaves the loop through the end block below,
+                        // which gives back its count.
                         j = DownPage(ListUrl[i]);
                     }
                     catch 
                     { 
-                        lock (locker) { AliveThreadAmount--; }
-                        return;
+                        break;
                     }
                     lock (locker)
                     {
@@ -147,9 +146,8 @@ namespace iShow_V2
                 lock (locker)
                 {
                     AliveThreadAmount--;
-                    // Only the last thread to leave, and only one that never spawned helpers, may
-                    // report completion.
-                    if ((AliveThreadAmount == 0) && (Finished == ListUrl.Count) && (N == false))
+                    // The last thread to leave reports completion when every page is finished.
+                    if ((AliveThreadAmount == 0) && (Finished == ListUrl.Count))
                     {
                        pageFinished();
                     }

@@ -142,6 +142,19 @@ public class iShowTests : IDisposable
     }
 
     [Fact]
+    public void Crawl_WithMoreLinksThanThreads_ReportsPageFinishedOnce()
+    {
+        for (int p = 0; p < 40; p++)
+            Put("/" + p + ".htm", string.Concat(Enumerable.Range(1, 5).Select(k => "<a href=" + (p + 7 * k) % 40 + ".htm>")) + "<img src=" + p + ".png><img src=x.png>");
+        for (int Run = 0; Run < 10; Run++)
+        {
+            Downloader D = new Downloader(Urls(Root + "0.htm"), new Settings { DFEnabled = true });
+            Assert.Equal(1, RunPages(D));
+            Assert.Equal(D.ListUrl.Count, D.Finished);
+        }
+    }
+
+    [Fact]
     public void Window_ListsThePicturesOfATypedAddressWithStatus()
     {
         Put("/w.htm", "<img src=slow.png><img src=none.jpg>");
