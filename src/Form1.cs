@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -9,13 +10,21 @@ namespace iShow_V2
     public partial class Form1 : Form
     {
         public static double Time = 0;//计时（秒），下载器的超时以此计
-        public Settings sts_Current = new Settings();
+        public static string SettingsFile = Path.Combine(Application.StartupPath, "Settings.xml");//设置文件，在程序文件夹中
+        public Settings sts_Current = File.Exists(SettingsFile) ? Settings.LoadSettings(SettingsFile) : new Settings();
         public Downloader Downloader_Current;
         public int Phase = 0;//0 空闲，1 下载网页，2 下载图片
 
         public Form1()
         {
             InitializeComponent();
+        }
+
+        //关闭时保存设置
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            sts_Current.SaveSettings(SettingsFile);
+            base.OnFormClosed(e);
         }
 
         //开始：每行一个网址

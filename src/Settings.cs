@@ -79,5 +79,14 @@ namespace iShow_V2
             mySerializer.Serialize(Filestream, this);
             Filestream.Close();
         }
+
+        public static Settings LoadSettings(string filename)
+        {
+            XmlSerializer mySerializer = new XmlSerializer(typeof(Settings));
+            TextReader Filestream = new StreamReader(filename);
+            Settings sts_Loaded = (Settings)mySerializer.Deserialize(Filestream);
+            Filestream.Close();
+            return sts_Loaded;
+        }
     }
 }

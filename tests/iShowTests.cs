@@ -22,6 +22,7 @@ public class iShowTests : IDisposable
     {
         if (Environment.GetEnvironmentVariable("temp") == null) Environment.SetEnvironmentVariable("temp", Path.GetTempPath().TrimEnd('/'));
         Temp = Environment.GetEnvironmentVariable("temp");
+        Form1.SettingsFile = Path.Combine(Temp, "iShow_Window_Settings.xml");
         TcpListener T = new TcpListener(IPAddress.Loopback, 0);
         T.Start();
         Root = "http://127.0.0.1:" + ((IPEndPoint)T.LocalEndpoint).Port + "/";
@@ -152,6 +153,19 @@ public class iShowTests : IDisposable
             Assert.Equal(1, RunPages(D));
             Assert.Equal(D.ListUrl.Count, D.Finished);
         }
+    }
+
+    [Fact]
+    public void Settings_SavedAndLoaded_KeepTheirValues()
+    {
+        string F = Path.Combine(Temp, "iShow_Settings_Test.xml");
+        Settings S = new Settings { ThreadLimit = 3, DFEnabled = true };
+        S.DFKeyInclude.Add("风景");
+        S.SaveSettings(F);
+        Settings L = Settings.LoadSettings(F);
+        Assert.Equal(3, L.ThreadLimit);
+        Assert.True(L.DFEnabled);
+        Assert.Equal(new[] { "风景" }, L.DFKeyInclude);
     }
 
     [Fact]
