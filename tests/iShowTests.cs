@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using iShow_V2;
 using Xunit;
 
-//每个测试有自己的HTTP服务器，只在127.0.0.1上；未登记的路径回答404，含slow的路径晚1.5秒回答
+//每个测试有自己的HTTP服务器，只在127.0.0.1上；未登记的路径回答404，含slow的路径晚2秒回答
 public class iShowTests : IDisposable
 {
     HttpListener Listener = new HttpListener();
@@ -43,7 +43,7 @@ public class iShowTests : IDisposable
                 {
                     byte[] B;
                     string P = C.Request.Url.AbsolutePath.ToLower();
-                    if (P.Contains("slow")) Thread.Sleep(1500);
+                    if (P.Contains("slow")) Thread.Sleep(2000);
                     lock (Files) Files.TryGetValue(P, out B);
                     if (B == null) C.Response.StatusCode = 404;
                     else C.Response.OutputStream.Write(B, 0, B.Length);
