@@ -60,11 +60,11 @@ namespace iShow_V2
                 Settings_Current = sts_Temp;
                 do
                 {
-                    // TickCount plus a number below 1000; the existence check is relative to the
-                    // working directory, while the folder is created under %temp%.
+                    // TickCount plus a number below 1000; checked under %temp%, where the folder is
+                    // created.
                     DirectoryName = Environment.TickCount.ToString() + sts_Temp.Randomer.Next(1000).ToString();
                 }
-                while (Directory.Exists(DirectoryName)); 
+                while (Directory.Exists(Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName)); 
                 Directory.CreateDirectory(Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName);
             }
             catch (Exception ex)
@@ -88,6 +88,7 @@ namespace iShow_V2
                 bool N = false;
                 bool More = false;
                 int i = 0,j=0,n=0;
+                iUrl U;
                 //循环消耗模型
                 do
                 {
@@ -95,13 +96,12 @@ namespace iShow_V2
                     {
                         i = Position;
                         if (i < ListUrl.Count) Position++;//初始为0，即从第一个开始执行。
+                        else break;//已无网页可领取：离开循环，由下方的结束检查交还计数并报告完成
+                        U = ListUrl[i];//在锁内读取，其他线程会同时追加ListUrl
                     }
                     try
                     {
-                        // Position advances only for an existing index; a claim past the end
-                        // throws here and the thread leaves the loop through the end block below,
-                        // which gives back its count.
-                        j = DownPage(ListUrl[i]);
+                        j = DownPage(U);
                     }
                     catch 
                     { 
@@ -216,10 +216,15 @@ namespace iShow_V2
         }
         public int DownPage(iUrl Imperfect)
         {
+            //超时或出错时也要关闭并删除未下完的文件
+            WebClient myWebClient = null;
+            FileStream FileStream1 = null;
+            Stream Stream1 = null;
+            string path = "";
             try
             {
                 string md5 = calcMD5(Imperfect.Url);
-                string path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPage " + md5 + ".htm";
+                path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPage " + md5 + ".htm";
                 // The file name is the MD5 of the lower-cased URL, so a URL already saved in this
                 // folder is marked duplicate and not fetched again.
                 if (File.Exists(path))
@@ -230,15 +235,15 @@ namespace iShow_V2
                 }
                 else
                 {
-                    WebClient myWebClient = new WebClient();
+                    myWebClient = new WebClient();
                     //下载网页
                     //下载文件默认覆盖
-                    FileStream FileStream1 = new FileStream(path, FileMode.Create, FileAccess.Write);
+                    FileStream1 = new FileStream(path, FileMode.Create, FileAccess.Write);
                     // 512-byte chunks; each one adds 0.5 to sta_KB, so a final partial chunk is
                     // still counted as half a KB.
                     Byte[] Bytes = new Byte[512]; //将数据一块一块读出，写入，而不是先把整个文件读出，再一次性写入
                     int DataLength;    //每次写入的空间
-                    Stream Stream1 = myWebClient.OpenRead(Imperfect.Url); //读出网页
+                    Stream1 = myWebClient.OpenRead(Imperfect.Url); //读出网页
                     int StartDate = 0;
                     lock (locker)
                     {
@@ -254,13 +259,14 @@ namespace iShow_V2
                         {
                             sta_KB += 0.5f;
                             // Timeout is measured in Form1.Time units from the start of this
-                            // download; after more than 60 the call returns early with the file
-                            // partly written.
+                            // download; after more than 60 the call returns early, deleting the
+                            // partly written file; finally closes the rest.
                             if (Form1.Time - StartDate > 60)
                             {
                                 Imperfect.HTMLText = "下载失败";
                                 Imperfect.LocalPath = "下载失败";
-                                // Returning here leaves the stream, client and file open.
+                                FileStream1.Close();
+                                File.Delete(path);
                                 return 0;
                             }
                         }
@@ -281,17 +287,29 @@ namespace iShow_V2
             {
                 Imperfect.HTMLText = "下载失败";
                 Imperfect.LocalPath = "下载失败";
+                if (FileStream1 != null) { FileStream1.Close(); File.Delete(path); }
                 return 0;
+            }
+            finally
+            {
+                if (Stream1 != null) Stream1.Close();
+                if (FileStream1 != null) FileStream1.Close();
+                if (myWebClient != null) myWebClient.Dispose();
             }
         }
         public int DownPic(iPic Imperfect)
         {
+            //超时或出错时也要关闭并删除未下完的文件
+            WebClient myWebClient = null;
+            FileStream FileStream1 = null;
+            Stream Stream1 = null;
+            string path = "";
             try
             {
                 string md5 = calcMD5(Imperfect.Url);
                 // Extension comes from PicFormat, so identical URLs map to the same path and are
                 // skipped as duplicates.
-                string path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPic " + md5 + PicFormat(Imperfect.Url);
+                path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPic " + md5 + PicFormat(Imperfect.Url);
                 if (File.Exists(path))
                 {
                     Imperfect.LocalPath = "图片重复";
@@ -299,12 +317,12 @@ namespace iShow_V2
                 }
                 else
                 {
-                    WebClient myWebClient = new WebClient();
+                    myWebClient = new WebClient();
                     //下载文件默认覆盖
-                    FileStream FileStream1 = new FileStream(path, FileMode.Create, FileAccess.Write);
+                    FileStream1 = new FileStream(path, FileMode.Create, FileAccess.Write);
                     Byte[] Bytes = new Byte[512]; //将数据一块一块读出，写入，而不是先把整个文件读出，再一次性写入
                     int DataLength;    //每次写入的空间
-                    Stream Stream1 = myWebClient.OpenRead(Imperfect.Url); //读出图片
+                    Stream1 = myWebClient.OpenRead(Imperfect.Url); //读出图片
 
                     int StartDate = 0;
 
@@ -323,6 +341,8 @@ namespace iShow_V2
                             if (Form1.Time - StartDate > 60)
                             {
                                 Imperfect.LocalPath = "下载失败";
+                                FileStream1.Close();
+                                File.Delete(path);
                                 return 0;
                             }
                         }
@@ -343,7 +363,14 @@ namespace iShow_V2
             catch
             {
                 Imperfect.LocalPath = "下载失败";
+                if (FileStream1 != null) { FileStream1.Close(); File.Delete(path); }
                 return 0;
+            }
+            finally
+            {
+                if (Stream1 != null) Stream1.Close();
+                if (FileStream1 != null) FileStream1.Close();
+                if (myWebClient != null) myWebClient.Dispose();
             }
         }
         //工作函数：两数字最值映射

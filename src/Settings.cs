@@ -73,20 +73,16 @@ namespace iShow_V2
         public void SaveSettings(string filename)
         {
             XmlSerializer mySerializer = new XmlSerializer(typeof(Settings));
-            // StreamWriter overwrites an existing file; if Serialize throws, the writer is not
-            // closed.
-            TextWriter Filestream = new StreamWriter(filename);
-            mySerializer.Serialize(Filestream, this);
-            Filestream.Close();
+            // StreamWriter overwrites an existing file; using closes it even if Serialize throws.
+            using (TextWriter Filestream = new StreamWriter(filename))
+                mySerializer.Serialize(Filestream, this);
         }
 
         public static Settings LoadSettings(string filename)
         {
             XmlSerializer mySerializer = new XmlSerializer(typeof(Settings));
-            TextReader Filestream = new StreamReader(filename);
-            Settings sts_Loaded = (Settings)mySerializer.Deserialize(Filestream);
-            Filestream.Close();
-            return sts_Loaded;
+            using (TextReader Filestream = new StreamReader(filename))
+                return (Settings)mySerializer.Deserialize(Filestream);
         }
     }
 }

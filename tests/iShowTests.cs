@@ -10,11 +10,13 @@ using System.Windows.Forms;
 using iShow_V2;
 using Xunit;
 
-//每个测试有自己的HTTP服务器，只在127.0.0.1上；未登记的路径回答404，含slow的路径晚2秒回答
+//每个测试有自己的HTTP服务器，只在127.0.0.1上；未登记的路径回答404，含slow的路径晚2秒回答，
+//含hold的路径先送600字节，等Hold放行后再送600字节
 public class iShowTests : IDisposable
 {
     HttpListener Listener = new HttpListener();
     Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+    AutoResetEvent Hold = new AutoResetEvent(false);
     string Root;
     string Temp;
 
@@ -45,9 +47,14 @@ public class iShowTests : IDisposable
                     string P = C.Request.Url.AbsolutePath.ToLower();
                     if (P.Contains("slow")) Thread.Sleep(2000);
                     lock (Files) Files.TryGetValue(P, out B);
-                    if (B == null) C.Response.StatusCode = 404;
-                    else C.Response.OutputStream.Write(B, 0, B.Length);
-                    C.Response.Close();
+                    try
+                    {
+                        if (P.Contains("hold")) { C.Response.OutputStream.Write(new byte[600], 0, 600); Hold.WaitOne(); B = new byte[600]; }
+                        if (B == null) C.Response.StatusCode = 404;
+                        else C.Response.OutputStream.Write(B, 0, B.Length);
+                        C.Response.Close();
+                    }
+                    catch { }//下载器超时后已关闭连接
                 });
             }
         }
@@ -91,6 +98,7 @@ public class iShowTests : IDisposable
         Assert.True(File.Exists(D.ListUrl[0].LocalPath));
         Assert.Equal("网页重复", D.ListUrl[1].LocalPath);
         Assert.Equal("下载失败", D.ListUrl[2].HTMLText);
+        Assert.False(File.Exists(Temp + "\\" + D.DirectoryName + "\\WebPage " + D.calcMD5(D.ListUrl[2].Url) + ".htm"));
         Assert.Equal("第二页", D.ListUrl[3].HTMLText);
         Assert.Equal(4, D.Finished);
         Assert.Equal(2, D.ListDot.Count);
@@ -127,7 +135,37 @@ public class iShowTests : IDisposable
         Assert.Equal("PNG", File.ReadAllText(Path0));
         Assert.Equal("图片重复", D.ListPicToDownload[1].LocalPath);
         Assert.Equal("下载失败", D.ListPicToDownload[2].LocalPath);
+        Assert.False(File.Exists(Temp + "\\" + D.DirectoryName + "\\WebPic " + D.calcMD5(new Uri(Root + "none.gif")) + ".gif"));
         Assert.Equal(1, D.sta_Harvest);
+    }
+
+    [Fact]
+    public void TimedOutDownloads_LeaveNoPartFileAndFreeTheirConnection()
+    {
+        Put("/p.png", "PNG");
+        Downloader D = new Downloader(Urls(), new Settings());
+        //下载读到第一块后，计时越过60，再让服务器送下一块
+        Func<Func<int>, int> Held = Down =>
+        {
+            int R = -1;
+            float KB = D.sta_KB;
+            Thread M = new Thread(() => R = Down());
+            M.Start();
+            WaitFor(() => D.sta_KB > KB);
+            Form1.Time += 100;
+            Hold.Set();
+            M.Join();
+            return R;
+        };
+        iUrl Page = new iUrl(new Uri(Root + "hold.htm"));
+        iPic Pic = new iPic(new Uri(Root + "hold.png"));
+        Assert.Equal(0, Held(() => D.DownPage(Page)));
+        Assert.Equal(0, Held(() => D.DownPic(Pic)));
+        Assert.Equal("下载失败", Page.LocalPath);
+        Assert.Equal("下载失败", Pic.LocalPath);
+        Assert.Empty(Directory.GetFiles(Path.Combine(Temp, D.DirectoryName)));
+        //两个超时的连接都已关闭，同一主机的下一张图片不必等空闲连接
+        Assert.Equal(1, D.DownPic(new iPic(new Uri(Root + "p.png"))));
     }
 
     [Fact]
