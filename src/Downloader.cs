@@ -36,7 +36,7 @@ namespace iShow_V2
         /// Guards against two threads spawning workers at once; only changed inside the locker
         /// block.
         /// </summary>
-        private bool L = false;//多线程同步
+        private bool Spawning = false;//多线程同步
         /// <summary>
         /// Grows during the page phase as parsed links are appended.
         /// </summary>
@@ -85,7 +85,7 @@ namespace iShow_V2
                 // AliveThreadAmount below zero.
                 lock (locker) { AliveThreadAmount++; }//防止-1
 
-                bool N = false;
+                bool Spawned = false;
                 bool More = false;
                 int i = 0,j=0,n=0;
                 iUrl U;
@@ -119,11 +119,11 @@ namespace iShow_V2
                         }
                         Finished++;
                         // New threads are spawned only when more URLs remain than the thread
-                        // limit, the limit is not yet reached and no other thread is spawning (L).
-                        if ((ListUrl.Count - Position > Settings_Current.ThreadLimit) && (Settings_Current.ThreadLimit > AliveThreadAmount) && (L==false))
+                        // limit, the limit is not yet reached and no other thread is spawning.
+                        if ((ListUrl.Count - Position > Settings_Current.ThreadLimit) && (Settings_Current.ThreadLimit > AliveThreadAmount) && (Spawning==false))
                         {
-                            N = true;
-                            L = true;//多线程同步
+                            Spawned = true;
+                            Spawning = true;//多线程同步
                             // Spawn count is capped by free thread slots and by unfinished URLs,
                             // e.g. limit 10 with 4 alive and 3 unfinished gives 3.
                             n = Min(Settings_Current.ThreadLimit-AliveThreadAmount,ListUrl.Count - Finished);
@@ -134,7 +134,7 @@ namespace iShow_V2
                                     M.Start();
                                 }
                                 
-                                L = false;//多线程同步
+                                Spawning = false;//多线程同步
                             
                         }
                         // Read under the lock because other threads append to ListUrl and advance
@@ -151,7 +151,7 @@ namespace iShow_V2
                     {
                        pageFinished();
                     }
-                    else if ((AliveThreadAmount == 0) && (Finished < ListUrl.Count) && (N == false))
+                    else if ((AliveThreadAmount == 0) && (Finished < ListUrl.Count) && (Spawned == false))
                     {
                             for (n = Min(Settings_Current.ThreadLimit, ListUrl.Count- Finished); n > 0; n--)
                             {
@@ -174,7 +174,7 @@ namespace iShow_V2
             try
             {
                 int i = 0;
-                Boolean OutDated = false;
+                Boolean More = false;
                 lock (locker) AliveThreadAmount++;
 
                 //为保证多线程并发的安全，不使用for进行循环
@@ -198,9 +198,9 @@ namespace iShow_V2
                         }
                     }
                     catch { }
-                    lock (locker) OutDated = Position < ListPicToDownload.Count;
+                    lock (locker) More = Position < ListPicToDownload.Count;
                 }
-                while (OutDated);
+                while (More);
                 lock (locker)
                 {
                     AliveThreadAmount--;
@@ -214,7 +214,7 @@ namespace iShow_V2
                 errorExit(ex.Message + ex.StackTrace + "\r\n" + ex.TargetSite);
             }
         }
-        public int DownPage(iUrl Imperfect)
+        public int DownPage(iUrl Page)
         {
             //超时或出错时也要关闭并删除未下完的文件
             WebClient myWebClient = null;
@@ -223,14 +223,14 @@ namespace iShow_V2
             string path = "";
             try
             {
-                string md5 = calcMD5(Imperfect.Url);
+                string md5 = calcMD5(Page.Url);
                 path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPage " + md5 + ".htm";
                 // The file name is the MD5 of the lower-cased URL, so a URL already saved in this
                 // folder is marked duplicate and not fetched again.
                 if (File.Exists(path))
                 {
-                    Imperfect.HTMLText = "网页重复";
-                    Imperfect.LocalPath = "网页重复";
+                    Page.HTMLText = "网页重复";
+                    Page.LocalPath = "网页重复";
                     return 0;
                 }
                 else
@@ -243,11 +243,11 @@ namespace iShow_V2
                     // still counted as half a KB.
                     Byte[] Bytes = new Byte[512]; //将数据一块一块读出，写入，而不是先把整个文件读出，再一次性写入
                     int DataLength;    //每次写入的空间
-                    Stream1 = myWebClient.OpenRead(Imperfect.Url); //读出网页
-                    int StartDate = 0;
+                    Stream1 = myWebClient.OpenRead(Page.Url); //读出网页
+                    int StartTime = 0;
                     lock (locker)
                     {
-                        StartDate = (int)Form1.Time;
+                        StartTime = (int)Form1.Time;
                     }
                     while (true)
                     {
@@ -261,10 +261,10 @@ namespace iShow_V2
                             // Timeout is measured in Form1.Time units from the start of this
                             // download; after more than 60 the call returns early, deleting the
                             // partly written file; finally closes the rest.
-                            if (Form1.Time - StartDate > 60)
+                            if (Form1.Time - StartTime > 60)
                             {
-                                Imperfect.HTMLText = "下载失败";
-                                Imperfect.LocalPath = "下载失败";
+                                Page.HTMLText = "下载失败";
+                                Page.LocalPath = "下载失败";
                                 FileStream1.Close();
                                 File.Delete(path);
                                 return 0;
@@ -276,17 +276,17 @@ namespace iShow_V2
                     Stream1.Close();
                     StreamReader StreamReader1;
                     //下载网页结束，读取网页
-                    Imperfect.LocalPath = path;
+                    Page.LocalPath = path;
                     StreamReader1 = new StreamReader(path);
-                    Imperfect.HTMLText = StreamReader1.ReadToEnd();
+                    Page.HTMLText = StreamReader1.ReadToEnd();
                     StreamReader1.Close();
                     return 1;
                 }
             }
             catch
             {
-                Imperfect.HTMLText = "下载失败";
-                Imperfect.LocalPath = "下载失败";
+                Page.HTMLText = "下载失败";
+                Page.LocalPath = "下载失败";
                 if (FileStream1 != null) { FileStream1.Close(); File.Delete(path); }
                 return 0;
             }
@@ -297,7 +297,7 @@ namespace iShow_V2
                 if (myWebClient != null) myWebClient.Dispose();
             }
         }
-        public int DownPic(iPic Imperfect)
+        public int DownPic(iPic Pic)
         {
             //超时或出错时也要关闭并删除未下完的文件
             WebClient myWebClient = null;
@@ -306,13 +306,13 @@ namespace iShow_V2
             string path = "";
             try
             {
-                string md5 = calcMD5(Imperfect.Url);
+                string md5 = calcMD5(Pic.Url);
                 // Extension comes from PicFormat, so identical URLs map to the same path and are
                 // skipped as duplicates.
-                path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPic " + md5 + PicFormat(Imperfect.Url);
+                path = Environment.GetEnvironmentVariable("temp") + "\\" + DirectoryName + "\\WebPic " + md5 + PicFormat(Pic.Url);
                 if (File.Exists(path))
                 {
-                    Imperfect.LocalPath = "图片重复";
+                    Pic.LocalPath = "图片重复";
                     return 0;
                 }
                 else
@@ -322,13 +322,13 @@ namespace iShow_V2
                     FileStream1 = new FileStream(path, FileMode.Create, FileAccess.Write);
                     Byte[] Bytes = new Byte[512]; //将数据一块一块读出，写入，而不是先把整个文件读出，再一次性写入
                     int DataLength;    //每次写入的空间
-                    Stream1 = myWebClient.OpenRead(Imperfect.Url); //读出图片
+                    Stream1 = myWebClient.OpenRead(Pic.Url); //读出图片
 
-                    int StartDate = 0;
+                    int StartTime = 0;
 
                     lock (locker)
                     {
-                        StartDate = (int)Form1.Time;
+                        StartTime = (int)Form1.Time;
                     }
                     while (true)
                     {
@@ -338,9 +338,9 @@ namespace iShow_V2
                         lock (locker)
                         {
                             sta_KB += 0.5f;
-                            if (Form1.Time - StartDate > 60)
+                            if (Form1.Time - StartTime > 60)
                             {
-                                Imperfect.LocalPath = "下载失败";
+                                Pic.LocalPath = "下载失败";
                                 FileStream1.Close();
                                 File.Delete(path);
                                 return 0;
@@ -356,13 +356,13 @@ namespace iShow_V2
                     FileStream1.Close();
                     Stream1.Close();
                     //下载图片结束
-                    Imperfect.LocalPath = path;
+                    Pic.LocalPath = path;
                     return 1;
                 }
             }
             catch
             {
-                Imperfect.LocalPath = "下载失败";
+                Pic.LocalPath = "下载失败";
                 if (FileStream1 != null) { FileStream1.Close(); File.Delete(path); }
                 return 0;
             }
