@@ -251,7 +251,7 @@ namespace iShow_V2
                     }
                     while (true)
                     {
-                        DataLength = Stream1.Read(Bytes, 0, 512);
+                        DataLength = Stream1.Read(Bytes, 0, Bytes.Length);
                         if (DataLength == 0) { break; }
                         FileStream1.Write(Bytes, 0, DataLength);
 
@@ -332,7 +332,7 @@ namespace iShow_V2
                     }
                     while (true)
                     {
-                        DataLength = Stream1.Read(Bytes, 0, 512);
+                        DataLength = Stream1.Read(Bytes, 0, Bytes.Length);
                         if (DataLength == 0) { break; }
                         FileStream1.Write(Bytes, 0, DataLength);
                         lock (locker)
